@@ -10,19 +10,19 @@ public static class CtapStatusNames
     public static string Name(int code)
     {
         // Hex keys are the same numbers as the decimal FidoConstants values (0x31 = 49 =
-        // FIDO_ERR_PIN_INVALID), and the two tables must change together. 0x08 is labelled with
-        // both names because the number is shared.
+        // FIDO_ERR_PIN_INVALID), and the two tables must change together. Negative keys are the
+        // library's own codes.
         return code switch
         {
             0x00 => "FIDO_OK / CTAP2_OK",
-            0x01 => "FIDO_ERR_TX",
-            0x02 => "FIDO_ERR_RX",
-            0x03 => "FIDO_ERR_RX_NOT_CBOR",
-            0x04 => "FIDO_ERR_RX_INVALID_CBOR",
-            0x05 => "FIDO_ERR_INVALID_PARAM",
+            -1 => "FIDO_ERR_TX",
+            -2 => "FIDO_ERR_RX",
+            -3 => "FIDO_ERR_RX_NOT_CBOR",
+            -4 => "FIDO_ERR_RX_INVALID_CBOR",
+            -5 => "FIDO_ERR_INVALID_PARAM",
             0x06 => "FIDO_ERR_MISSING_PARAM",
-            0x08 => "CTAP2_ERR_UP_REQUIRED / USER_PRESENCE",
-            0x09 => "FIDO_ERR_INTERNAL",
+            -8 => "FIDO_ERR_USER_PRESENCE_REQUIRED",
+            -9 => "FIDO_ERR_INTERNAL",
             0x11 => "CTAP2_ERR_CBOR_UNEXPECTED_TYPE",
             0x12 => "CTAP2_ERR_INVALID_CBOR",
             0x14 => "CTAP2_ERR_MISSING_PARAMETER",
@@ -58,8 +58,7 @@ public static class CtapStatusNames
             0x3B => "CTAP2_ERR_UP_REQUIRED",
             0x3C => "CTAP2_ERR_UV_BLOCKED",
             0x3F => "CTAP2_ERR_UV_INVALID",
-            -1 => "FIDO_ERR_ERR",
-            -2 => "FIDO_ERR_NOTFOUND",
+            -10 => "FIDO_ERR_NOTFOUND",
             _ => $"UNKNOWN_STATUS(0x{code:X2})",
         };
     }
@@ -68,7 +67,7 @@ public static class CtapStatusNames
     public static string Format(int code)
     {
         // Negative codes are printed only in decimal, because X2 on a negative int prints all 32
-        // bits: -1 would show as 0xFFFFFFFF. So Format(-2) gives "-2 (FIDO_ERR_NOTFOUND)", while
+        // bits: -1 would show as 0xFFFFFFFF. So Format(-10) gives "-10 (FIDO_ERR_NOTFOUND)", while
         // Format(49) gives "0x31 (49) CTAP2_ERR_PIN_INVALID".
         if (code < 0)
         {

@@ -13,14 +13,14 @@ public static class FidoConstants
     /// Positive codes use the same numbers as CTAP2 status bytes, e.g. 49 is 0x31 (PIN_INVALID) in
     /// CtapStatusNames. Negative codes come from the library itself.
     /// </summary>
-    public const int FIDO_ERR_TX = 1;
-    public const int FIDO_ERR_RX = 2;
-    public const int FIDO_ERR_RX_NOT_CBOR = 3;
-    public const int FIDO_ERR_RX_INVALID_CBOR = 4;
-    public const int FIDO_ERR_INVALID_PARAM = 5;
+    public const int FIDO_ERR_TX = -1;
+    public const int FIDO_ERR_RX = -2;
+    public const int FIDO_ERR_RX_NOT_CBOR = -3;
+    public const int FIDO_ERR_RX_INVALID_CBOR = -4;
+    public const int FIDO_ERR_INVALID_PARAM = -5;
     public const int FIDO_ERR_MISSING_PARAM = 6;
-    public const int FIDO_ERR_USER_PRESENCE_REQUIRED = 8;
-    public const int FIDO_ERR_INTERNAL = 9;
+    public const int FIDO_ERR_USER_PRESENCE_REQUIRED = -8;
+    public const int FIDO_ERR_INTERNAL = -9;
     public const int FIDO_ERR_CBOR_UNEXPECTED_TYPE = 17;
     public const int FIDO_ERR_INVALID_CBOR = 18;
     public const int FIDO_ERR_MISSING_PARAMETER = 20;
@@ -57,7 +57,7 @@ public static class FidoConstants
     public const int FIDO_ERR_UV_BLOCKED = 60;
     public const int FIDO_ERR_UV_INVALID = 63;
     public const int FIDO_ERR_ERR = -1;
-    public const int FIDO_ERR_NOTFOUND = -2;
+    public const int FIDO_ERR_NOTFOUND = -10;
 
     // fido_dev_set_debug 旗標
     public const int FIDO_DEBUG = 0x01;
