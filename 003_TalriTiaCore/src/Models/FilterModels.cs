@@ -9,7 +9,7 @@ public sealed record FidoDeviceInfo(
     short ProductId,
     bool IsFido2,
     DeviceCapabilities? Capabilities,
-    bool NookkPending = false)
+    bool IsUnchecked = false)
 {
     /// <summary>
     /// Whitespace-only product names count as missing, so the device path is shown instead.
@@ -24,8 +24,8 @@ public sealed record DeviceCapabilities(
     bool HasPin,
     int MaxPinLength,
     int MinPinLength,
-    long? ExistingCredentials,
-    long? RemainingCredentials,
+    int? RetryRemaining,
+    long? StorageRk,
     string CtapVersion = "CTAP2",
     bool SupportsBiometrics = false);
 
@@ -60,5 +60,5 @@ public sealed record CredentialMetadata(long ExistingCount, long RemainingSlots)
 
 /// <summary>Combined overview shown in the UI.</summary>
 public sealed record CredentialOverview(
-    CredentialMetadata Metadata,
+    CredentialMetadata? Metadata,
     IReadOnlyList<RelyingParty> RelyingParties);

@@ -66,7 +66,7 @@ public sealed class FidoCredentialService : IFidoCredentialService
             // return or an exception.
             using var session = _sessionFactory.Open(path);
             int rc = session.GetCredmanMetadata(pin, out long existing, out long remaining);
-            if (rc == FidoErrors.Ok)
+            if (rc == FidoConstants.FIDO_OK)
                 return FidoResult<CredentialMetadata>.Ok(new CredentialMetadata(existing, remaining));
             _logger.LogWarning("GetCredmanMetadata rc={Code} path={Path}", rc, path);
             return FidoResult<CredentialMetadata>.Fail(rc);
@@ -91,7 +91,7 @@ public sealed class FidoCredentialService : IFidoCredentialService
             // The first and second tuple fields become the first and second RelyingParty
             // arguments, in that order.
             var (rc, rps) = session.EnumerateRps(pin);
-            if (rc == FidoErrors.Ok)
+            if (rc == FidoConstants.FIDO_OK)
                 return FidoResult<IReadOnlyList<RelyingParty>>.Ok(
                     rps.Select(x => new RelyingParty(x.Item1, x.Item2)).ToList());
             _logger.LogWarning("EnumerateRps rc={Code} path={Path}", rc, path);
@@ -109,12 +109,12 @@ public sealed class FidoCredentialService : IFidoCredentialService
             // A PIN-protected key with a null or empty PIN is refused with PIN_REQUIRED before any
             // credential call is sent to the device.
             if (session.HasPin && (pin is null || pin.IsEmpty))
-                return FidoResult<CredentialOverview>.Fail(FidoErrors.PIN_REQUIRED);
+                return FidoResult<CredentialOverview>.Fail(FidoConstants.FIDO_ERR_PIN_REQUIRED);
             // Stays null when the key answered the metadata request with a non-authentication
             // error.
             CredentialMetadata? meta = null;
             int metaRc = session.GetCredmanMetadata(pin, out long existing, out long remaining);
-            if (metaRc == FidoErrors.Ok)
+            if (metaRc == FidoConstants.FIDO_OK)
             {
                 meta = new CredentialMetadata(existing, remaining);
             }
@@ -126,13 +126,13 @@ public sealed class FidoCredentialService : IFidoCredentialService
                 var kind = FidoErrorMapper.Map(metaRc).Item1;
                 switch (kind)
                 {
-                    case FidoNativeError.PIN_INVALID:
-                    case FidoNativeError.PIN_BLOCKED:
-                    case FidoNativeError.PIN_AUTH_BLOCKED:
-                    case FidoNativeError.PIN_REQUIRED:
-                    case FidoNativeError.PIN_NOT_SET:
-                    case FidoNativeError.PIN_POLICY_VIOLATION:
-                    case FidoNativeError.OPERATION_DENIED:
+                    case FidoNativeError.PinInvalid:
+                    case FidoNativeError.PinBlocked:
+                    case FidoNativeError.PinAuthBlocked:
+                    case FidoNativeError.PinRequired:
+                    case FidoNativeError.PinNotSet:
+                    case FidoNativeError.PinPolicyViolation:
+                    case FidoNativeError.NotAllowed:
                         return FidoResult<CredentialOverview>.Fail(metaRc);
                     default:
                         break;
@@ -140,7 +140,7 @@ public sealed class FidoCredentialService : IFidoCredentialService
             }
             // Unlike the metadata step, a failed site enumeration fails the whole overview.
             var (rpc, rps) = session.EnumerateRps(pin);
-            if (rpc != FidoErrors.Ok)
+            if (rpc != FidoConstants.FIDO_OK)
                 return FidoResult<CredentialOverview>.Fail(rpc);
             var rpList = rps.Select(x => new RelyingParty(x.Item1, x.Item2)).ToList();
             return FidoResult<CredentialOverview>.Ok(new CredentialOverview(meta, rpList));
@@ -155,9 +155,9 @@ public sealed class FidoCredentialService : IFidoCredentialService
         {
             using var session = _sessionFactory.Open(path);
             if (session.HasPin && (pin is null || pin.IsEmpty))
-                return FidoResult<IReadOnlyList<ResidentCredential>>.Fail(FidoErrors.PIN_REQUIRED);
+                return FidoResult<IReadOnlyList<ResidentCredential>>.Fail(FidoConstants.FIDO_ERR_PIN_REQUIRED);
             var (rc, items) = session.EnumerateRks(rpId, pin);
-            if (rc == FidoErrors.Ok)
+            if (rc == FidoConstants.FIDO_OK)
                 return FidoResult<IReadOnlyList<ResidentCredential>>.Ok(
                     items.Select(x => new ResidentCredential(x.CredId, rpId, x.UserName, x.DisplayName, x.UserId))
                          .ToList());
@@ -174,14 +174,14 @@ public sealed class FidoCredentialService : IFidoCredentialService
         {
             using var session = _sessionFactory.Open(path);
             if (session.HasPin && (pin is null || pin.IsEmpty))
-                return FidoResult<IReadOnlyList<ResidentCredential>>.Fail(FidoErrors.PIN_REQUIRED);
+                return FidoResult<IReadOnlyList<ResidentCredential>>.Fail(FidoConstants.FIDO_ERR_PIN_REQUIRED);
             var list = new List<ResidentCredential>();
             // All sites are read in one session. The first failing site discards the credentials
             // already collected and returns its code. An empty rpIds gives Ok with an empty list.
             foreach (var rpId in rpIds)
             {
                 var (rc, items) = session.EnumerateRks(rpId, pin);
-                if (rc != FidoErrors.Ok)
+                if (rc != FidoConstants.FIDO_OK)
                     return FidoResult<IReadOnlyList<ResidentCredential>>.Fail(rc);
                 // Each credential is tagged with the rpId it was queried under.
                 list.AddRange(items.Select(x => new ResidentCredential(x.CredId, rpId, x.UserName, x.DisplayName, x.UserId)));
@@ -198,10 +198,10 @@ public sealed class FidoCredentialService : IFidoCredentialService
         {
             using var session = _sessionFactory.Open(path);
             if (session.HasPin && (pin is null || pin.IsEmpty))
-                return FidoResult.Fail(FidoErrors.PIN_REQUIRED);
+                return FidoResult.Fail(FidoConstants.FIDO_ERR_PIN_REQUIRED);
             int rc = session.DeleteCredential(credentialId, pin);
             // Any non-Ok code is returned unchanged. Nothing is logged on this path.
-            return rc == FidoErrors.Ok ? FidoResult.Ok() : FidoResult.Fail(rc);
+            return rc == FidoConstants.FIDO_OK ? FidoResult.Ok() : FidoResult.Fail(rc);
         }
         catch (FidoException ex) { return FidoResult.Fail(ex.NativeCode); }
         catch (Exception ex) { return FidoResult.Fail(ex); }
@@ -213,12 +213,12 @@ public sealed class FidoCredentialService : IFidoCredentialService
         {
             using var session = _sessionFactory.Open(path);
             if (session.HasPin && (pin is null || pin.IsEmpty))
-                return FidoResult.Fail(FidoErrors.PIN_REQUIRED);
+                return FidoResult.Fail(FidoConstants.FIDO_ERR_PIN_REQUIRED);
             // The stored user id and user name are passed back unchanged, so only the display name
             // differs.
             int rc = session.RenameCredential(credential.CredentialId, credential.UserId,
                 credential.UserName, newDisplayName, pin);
-            return rc == FidoErrors.Ok ? FidoResult.Ok() : FidoResult.Fail(rc);
+            return rc == FidoConstants.FIDO_OK ? FidoResult.Ok() : FidoResult.Fail(rc);
         }
         catch (FidoException ex) { return FidoResult.Fail(ex.NativeCode); }
         catch (Exception ex) { return FidoResult.Fail(ex); }

@@ -270,7 +270,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
             RetryRemaining: null, // retry 需 HAL-007 提供
             StorageRk: rkRemaining,
             CtapVersion: ctapVersion,
-            SupportsBio: supportsBio);
+            SupportsBiometrics: supportsBio);
     }
 
     /// <summary>
@@ -285,5 +285,5 @@ public sealed class FidoDeviceService : IFidoDeviceService
         RetryRemaining: null,
         StorageRk: null,
         CtapVersion: "CTAP2",
-        SupportsBio: false);
+        SupportsBiometrics: false);
 }

@@ -1,0 +1,31 @@
+using TalriTia.Native.Interop;
+using TalriTia.Stubs;
+using Xunit;
+
+namespace TalriTia.Tests.Core;
+
+[Collection(NookkRegistryCollection.Name)]
+public sealed class PresenceServiceTests
+{
+    /// <summary>A NOOKK key is refused without a touch and hidden from the next listing.</summary>
+    [Theory]
+    [InlineData("Stand-in Key", false, true, FidoNativeError.Ok, false)]
+    [InlineData("Stand-in Key", false, false, FidoNativeError.ActionTimeout, false)]
+    [InlineData("EvnoVik K1", true, false, FidoNativeError.Ok, true)]
+    public async Task TouchUnlock(string productName, bool noModelAaguid, bool touched, FidoNativeError expected,
+        bool rejected)
+    {
+        var rig = new CoreRig();
+        var key = rig.Plug(new StandInKey(CoreRig.NewPath())
+        {
+            ProductName = productName,
+            Aaguid = noModelAaguid ? new byte[16] : Guid.NewGuid().ToByteArray(),
+            Touched = touched,
+        });
+
+        var outcome = await rig.Presence.VerifyTouchAsync(key.Path);
+
+        Assert.Equal((expected, rejected), (outcome.Result.Error, outcome.WasDeviceRejected));
+        Assert.Equal(!rejected, (await rig.Devices.GetDevicePathsAsync()).Contains(key.Path));
+    }
+}
