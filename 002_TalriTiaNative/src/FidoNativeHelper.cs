@@ -1,4 +1,3 @@
-using TalriTia.Native.Abstractions;
 using System.Diagnostics.CodeAnalysis;
 
 namespace TalriTia.Native

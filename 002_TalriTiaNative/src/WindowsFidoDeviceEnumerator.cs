@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TalriTia.Native.Abstractions;
 
 namespace TalriTia.Native
 {

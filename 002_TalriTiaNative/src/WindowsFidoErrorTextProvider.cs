@@ -1,4 +1,3 @@
-using TalriTia.Native.Abstractions;
 
 namespace TalriTia.Native
 {
