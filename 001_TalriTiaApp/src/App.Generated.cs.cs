@@ -141,6 +141,7 @@ namespace TalriTia.App {
             services.AddSingleton<IFidoPresenceService,    FidoPresenceService>();
 
             services.AddSingleton<IDialogService, DialogService>();
+            services.AddSingleton<UpdateService>();
 
             // ── ViewModels ────────────────────────────────────────────
             services.AddSingleton<DeviceListViewModel>();
@@ -148,6 +149,7 @@ namespace TalriTia.App {
             services.AddSingleton<CredentialsViewModel>();
             services.AddSingleton<ResetDeviceViewModel>();
             services.AddSingleton<MainViewModel>();
+            services.AddSingleton<UpdateViewModel>();
 
             // ── Views ────────────────────────────────────────────────
             services.AddTransient<DeviceListView>();

@@ -285,7 +285,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
                         IsStatusError = true;
                         _dialog.ShowError(LocalizationService.Get("Cred.Error.LoadFailed"), pinMsg);
                     }
-                    else if (overviewResult.Error == FidoNativeError.Timeout)
+                    else if (overviewResult.Error == FidoNativeError.ActionTimeout)
                     {
                         var tMsg = LocalizationService.Get("Cred.Error.Timeout");
                         StatusMessage = "✗ " + tMsg;
@@ -819,9 +819,9 @@ public sealed partial class CredentialsViewModel : ObservableObject
     /// These codes are all reported as an incorrect PIN.
     /// </summary>
     private static bool IsPinError(FidoNativeError error)
-        => error is FidoNativeError.InvalidPin
-                 or FidoNativeError.AuthBlocked
+        => error is FidoNativeError.PinInvalid
+                 or FidoNativeError.PinAuthBlocked
                  or FidoNativeError.PinNotSet
-                 or FidoNativeError.PinReuse
-                 or FidoNativeError.WeakPin;
+                 or FidoNativeError.PinTokenExpired
+                 or FidoNativeError.PinPolicyViolation;
 }

@@ -357,7 +357,7 @@ public partial class MainViewModel : ObservableObject
             var r = outcome.Result;
             // Nookk keys block regardless of whether the FIDO assertion succeeds:
             // the firmware passes its own touch test, so we only trust the CCID AAGUID match.
-            if (outcome.IsNookkKey)
+            if (outcome.WasDeviceRejected)
             {
                 IsDeviceUnlocked = false;
                 TouchStatusMessage = LocalizationService.Get("Nookk.Blocked.Message");
@@ -455,12 +455,12 @@ public partial class MainViewModel : ObservableObject
         // unplugged codes only when the device is gone, go directly to FIDO tap prompt
         // and never pop "window timeout" or "connection lost" warnings.
         bool codeIsCancelOrTimeout =
-            r.Error == FidoNativeError.Timeout || r.Error == FidoNativeError.Cancelled;
+            r.Error == FidoNativeError.ActionTimeout || r.Error == FidoNativeError.Cancelled;
         if (codeIsCancelOrTimeout) return true;
 
         bool codeIsUnplugged =
-            r.Error == FidoNativeError.OpenFailed || r.Error == FidoNativeError.NoFidoInterface ||
-            r.Error == FidoNativeError.DevUnavailable;
+            r.Error == FidoNativeError.InternalError || r.Error == FidoNativeError.NotFound ||
+            r.Error == FidoNativeError.DeviceDisconnected;
 
         // Matched case-insensitively, like every other path comparison here.
         return codeIsUnplugged && !DeviceList.Devices.Any(d =>

@@ -377,19 +377,18 @@ public partial class PinManagementViewModel : ObservableObject
 
     private static string PinFailureUserMessage(Core.Results.FidoResult result)
     {
-        // Op and PinRequired share the invalid-PIN message with PinInvalid.
+        // PinAuthBlocked (a wrong PIN) and PinRequired share the invalid-PIN message with PinInvalid.
         return result.Error switch
         {
             TalriTia.Native.Interop.FidoNativeError.PinInvalid
-                or TalriTia.Native.Interop.FidoNativeError.Op
+                or TalriTia.Native.Interop.FidoNativeError.PinAuthBlocked
                 or TalriTia.Native.Interop.FidoNativeError.PinRequired
                 => LocalizationService.Get("Pin.Error.Invalid"),
             TalriTia.Native.Interop.FidoNativeError.PinBlocked
                 => LocalizationService.Get("Pin.Error.Blocked"),
             TalriTia.Native.Interop.FidoNativeError.PinPolicyViolation
                 => LocalizationService.Get("Pin.Error.PolicyViolation"),
-            TalriTia.Native.Interop.FidoNativeError.UpToTimeout
-                or TalriTia.Native.Interop.FidoNativeError.UserActionTimeout
+            TalriTia.Native.Interop.FidoNativeError.ActionTimeout
                 => LocalizationService.Get("Pin.Error.Timeout"),
             _ => LocalizationService.Get("Pin.Error.Generic"),
         };

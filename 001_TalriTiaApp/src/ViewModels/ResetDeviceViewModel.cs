@@ -239,10 +239,10 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
 
             // Both of these errors end in failure and also raise NookkKeyRejected with the current
             // path.
-            if (result.Error is FidoNativeError.NookkKeyWithStoredData or FidoNativeError.NookkResetWithoutAuthentication)
+            if (result.Error is FidoNativeError.NookkKeyBlocked or FidoNativeError.NookkKeyUnconfirmed)
             {
                 string msg = LocalizationService.Get(
-                    result.Error == FidoNativeError.NookkKeyWithStoredData
+                    result.Error == FidoNativeError.NookkKeyBlocked
                         ? "Reset.Error.NookkKey"
                         : "Reset.Error.NookkUnconfirmed");
                 FailGuided(msg);
