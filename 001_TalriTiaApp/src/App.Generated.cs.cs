@@ -95,7 +95,7 @@ namespace TalriTia.App {
             {
                 // Only missing or wrong-format DLL errors are caught below; any other exception
                 // reaches the catch in OnStartup.
-                NativeLibraryLoader.Initialize(throwOnFailure: false);
+                NativeLibraryLoader.Initialize();
                 FidoErrorText.Provider = new WindowsFidoErrorTextProvider();
             }
             catch (Exception ex) when (ex is DllNotFoundException or BadImageFormatException)

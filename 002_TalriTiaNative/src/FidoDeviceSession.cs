@@ -139,6 +139,8 @@ namespace TalriTia.Native
             try
             {
                 int rc = FidoNative.fido_credman_get_dev_rp(Dev, ptr, pinBytes);
+                if (rc == FidoConstants.FIDO_ERR_NO_CREDENTIALS)
+                    return (FidoConstants.FIDO_OK, list);
                 if (rc != FidoConstants.FIDO_OK)
                     return (rc, list);
                 for (nuint i = 0; i < FidoNative.fido_credman_rp_count(ptr); i++)

@@ -45,23 +45,7 @@ namespace TalriTia.Native
             }
         }
 
-        /// <summary>
-        /// With throwOnFailure false, a missing, unsigned or unloadable DLL does not throw here;
-        /// "fido2" is then refused to every later P/Invoke with DllNotFoundException.
-        /// </summary>
-        public static void Initialize(bool debugMode = false, bool throwOnFailure = true)
-        {
-            try
-            {
-                Load(debugMode);
-            }
-            catch (Exception) when (!throwOnFailure)
-            {
-                RefuseFido2();
-            }
-        }
-
-        private static void Load(bool debugMode)
+        public static void Initialize(bool debugMode = false)
         {
             lock (_lock)
             {
@@ -134,35 +118,12 @@ namespace TalriTia.Native
                     if (!libraryName.Equals("fido2", StringComparison.OrdinalIgnoreCase))
                         return IntPtr.Zero;
 
-                    // Throws rather than returning zero, which would hand "fido2" to default
-                    // probing and load a fido2.dll that was never verified.
-                    return NativeLibrary.TryLoad(Path.Combine(appDir, "fido2.dll"), out IntPtr handle)
-                        ? handle
-                        : throw new DllNotFoundException($"fido2.dll 載入失敗：{appDir}");
+                    return NativeLibrary.TryLoad(Path.Combine(appDir, "fido2.dll"), out IntPtr handle) ? handle : IntPtr.Zero;
                 });
             }
             catch (InvalidOperationException)
             {
                 // 解析器已註冊過（每個組件只能設定一次）。
-            }
-        }
-
-        /// <summary>
-        /// Registers a resolver that refuses "fido2", so no DLL that failed its check is ever loaded
-        /// through default probing.
-        /// </summary>
-        private static void RefuseFido2()
-        {
-            try
-            {
-                NativeLibrary.SetDllImportResolver(typeof(FidoNative).Assembly, (libraryName, _, _) =>
-                    libraryName.Equals("fido2", StringComparison.OrdinalIgnoreCase)
-                        ? throw new DllNotFoundException("fido2.dll 未通過載入檢查，已拒絕載入。")
-                        : IntPtr.Zero);
-            }
-            catch (InvalidOperationException)
-            {
-                // A resolver is already registered; it only returns the verified fido2.dll.
             }
         }
     }

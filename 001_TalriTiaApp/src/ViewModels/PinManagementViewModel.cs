@@ -22,7 +22,7 @@ public partial class PinManagementViewModel : ObservableObject
     private SecurePin _confirmPinText = SecurePin.Empty;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSettingNewPin), nameof(IsChangingPin), nameof(IsNotSupportedOrNoDevice))]
+    [NotifyPropertyChangedFor(nameof(IsSettingNewPin), nameof(IsChangingPin), nameof(IsNotSupportedOrNoDevice), nameof(SubmitButtonText))]
     private bool _supportsPin;
 
     [ObservableProperty]
@@ -42,7 +42,7 @@ public partial class PinManagementViewModel : ObservableObject
     private int? _retryCount;
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsNotSupportedOrNoDevice))]
+    [NotifyPropertyChangedFor(nameof(IsNotSupportedOrNoDevice), nameof(SubmitButtonText))]
     private bool _hasDevice;
 
     [ObservableProperty]
