@@ -50,8 +50,8 @@ public static class LocalizationService
             "The touch check failed. Re-insert the key and press Retry."),
 
         // ── PIN ──
-        ["Pin.LengthHint"] = ("PIN 長度須符合裝置要求（通常為 4 至 63 個字元）。",
-            "The PIN length must meet the key's requirement (usually 4 to 63 characters)."),
+        ["Pin.LengthHint"] = ("PIN 長度須符合裝置要求（{0} 至 {1} 個字元）。",
+            "The PIN length must meet the key's requirement ({0} to {1} characters)."),
         ["Pin.SetTitle"] = ("設定 PIN", "Set PIN"),
         ["Pin.ChangeTitle"] = ("變更 PIN", "Change PIN"),
         ["Pin.RetryCount"] = ("剩餘嘗試次數：{0}", "Attempts left: {0}"),

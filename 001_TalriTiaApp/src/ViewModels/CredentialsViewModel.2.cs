@@ -400,7 +400,21 @@ public sealed partial class CredentialsViewModel : ObservableObject
     {
         // 明示的な「認証情報を再取得」は現在選択中 RP を可能な限り維持する。
         StatusMessage = ""; IsStatusError = false;
-        await RefreshAfterOperationAsync();
+        // Busy as delete and rename are, so no other device operation or device switch starts
+        // during the read.
+        IsBusy = true;
+        BusyStatusText = LocalizationService.Get("Cred.Busy.Loading");
+        DeviceIoBusyChanged?.Invoke(true);
+        try
+        {
+            await RefreshAfterOperationAsync();
+        }
+        finally
+        {
+            IsBusy = false;
+            BusyStatusText = "";
+            DeviceIoBusyChanged?.Invoke(false);
+        }
     }
 
     private bool CanDeleteCredential()
@@ -598,6 +612,8 @@ public sealed partial class CredentialsViewModel : ObservableObject
             }
 
             var result = await _credService.GetCredentialsAsync(_devicePath, rp.Id, _cachedPin, ct);
+            // Another RP may have been picked, or the device switched, while the read ran.
+            if (gen != _rpLoadGen || ct.IsCancellationRequested) return;
             if (result.IsSuccess)
             {
                 var credsList = result.Value.ToList();
@@ -709,8 +725,15 @@ public sealed partial class CredentialsViewModel : ObservableObject
         try
         {
             var overviewResult = await _credService.GetOverviewAsync(_devicePath, _cachedPin);
-            // On failure the current lists are left as they are.
-            if (!overviewResult.IsSuccess) return;
+            // On failure the current lists are left as they are, but their cache is dropped and
+            // the failure is shown.
+            if (!overviewResult.IsSuccess)
+            {
+                ResetRkCache();
+                StatusMessage = "✗ " + LocalizationService.Get("Cred.Error.LoadFailed") + ": " + LocalizationService.NativeError(overviewResult.Error);
+                IsStatusError = true;
+                return;
+            }
 
             var overview = overviewResult.Value;
             if (overview.Metadata is not null)
@@ -774,7 +797,12 @@ public sealed partial class CredentialsViewModel : ObservableObject
             _rpLoadCts?.Cancel(); _rpLoadCts?.Dispose();
             _rpLoadCts = new CancellationTokenSource();
             var gen = ++_rpLoadGen;
+            // The load clears the status line; a status set by the delete or rename comes back
+            // unless the load set its own or was overtaken.
+            var (keptStatus, keptIsError) = (StatusMessage, IsStatusError);
             await LoadRkForRpAsync(SelectedRp, _rpLoadCts.Token, gen);
+            if (gen == _rpLoadGen && string.IsNullOrEmpty(StatusMessage))
+                (StatusMessage, IsStatusError) = (keptStatus, keptIsError);
         }
     }
 

@@ -51,7 +51,7 @@ namespace TalriTia.App.ViewModels
         /// Hex is shown only when the byte array is non-empty, otherwise a dash.
         /// </summary>
         public string CredIdFull => Credential.CredentialId.Length > 0 ? Credential.CredentialIdHex             : "—";
-        public string UserIdFull => Credential.UserId.Length       > 0 ? Credential.UserIdHex                   : "—";
+        public string UserIdFull => Credential.UserId?.Length      > 0 ? Credential.UserIdHex                   : "—";
 
         public CredentialDisplayItem(ResidentCredential credential)
         {

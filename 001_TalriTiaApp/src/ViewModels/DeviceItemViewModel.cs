@@ -65,13 +65,21 @@ public sealed partial class DeviceItemViewModel : ObservableObject
 
     /// <summary>
     /// Each item subscribes to the static LanguageChanged event itself, so its labels refresh even
-    /// when no list forwards the change.
+    /// when no list forwards the change. The event holds the item weakly, so items of an old list
+    /// can be collected; their handler leaves the event at the next change.
     /// </summary>
     public DeviceItemViewModel(FidoDeviceInfo device)
     {
         Device = device;
 
-        LocalizationService.LanguageChanged += OnLanguageChanged;
+        var item = new WeakReference<DeviceItemViewModel>(this);
+        Action? handler = null;
+        handler = () =>
+        {
+            if (item.TryGetTarget(out var target)) target.OnLanguageChanged();
+            else LocalizationService.LanguageChanged -= handler;
+        };
+        LocalizationService.LanguageChanged += handler;
     }
 
     public void NotifyLanguageChanged() => OnLanguageChanged();

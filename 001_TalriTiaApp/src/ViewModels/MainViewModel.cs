@@ -361,8 +361,9 @@ public partial class MainViewModel : ObservableObject
             {
                 IsDeviceUnlocked = false;
                 TouchStatusMessage = LocalizationService.Get("Nookk.Blocked.Message");
-                // Refresh picks up the AAGUID off the next enumeration.
-                await RefreshDeviceStateAfterMutationAsync(clearUnlock: false);
+                // Refresh picks up the AAGUID off the next enumeration. The blocked key is not
+                // reselected, so no new touch wait starts for it.
+                await DeviceList.RefreshAndReselectAsync(null).ConfigureAwait(true);
                 StatusMessage = LocalizationService.Get("Nookk.Blocked.Message");
                 return;
             }
@@ -436,7 +437,9 @@ public partial class MainViewModel : ObservableObject
         finally
         {
             // 0.7:exit Lite mode (resume authoritative refresh + hot-plug) before IsBusy=false.
-            DeviceList.SetLiteSyncMode(false);
+            // An overtaken call leaves it on while a newer wait is still running.
+            if (gen == _touchGeneration || !IsAwaitingTouch)
+                DeviceList.SetLiteSyncMode(false);
             // Only the current generation clears the busy and awaiting flags. An older call
             // finishing late must not end a newer wait, for example a retry started while the
             // first call was still unwinding.

@@ -84,7 +84,7 @@ public partial class PinManagementViewModel : ObservableObject
     /// </summary>
     public bool IsLowRetry => RetryCount.HasValue && RetryCount.Value <= 3;
 
-    public string PinLengthHint => LocalizationService.Get("Pin.LengthHint");
+    public string PinLengthHint => LocalizationService.Format("Pin.LengthHint", MinPinLength, MaxPinLength);
 
     public string SubmitButtonText => IsSettingNewPin ? LocalizationService.Get("Pin.SetTitle") : LocalizationService.Get("Pin.ChangeTitle");
 

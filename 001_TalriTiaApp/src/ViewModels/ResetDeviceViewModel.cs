@@ -149,14 +149,16 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
     [RelayCommand]
     private async Task StartGuidedResetAsync()
     {
-        // This returns early when no device is loaded or a reset is already running, so two guided
-        // runs can never overlap.
+        // This returns early when no device is loaded or a reset is already running. A cancelled
+        // run may still be unwinding when a new one starts; it then leaves the step and the busy
+        // flag to the new run.
         if (string.IsNullOrEmpty(_devicePath) || IsBusy)
             return;
 
         _guidedCts?.Cancel();
         _guidedCts = new CancellationTokenSource();
         CancellationToken ct = _guidedCts.Token;
+        bool IsCurrentRun() => _guidedCts?.Token == ct;
 
         IsBusy = true;
         StatusMessage = LocalizationService.Get("Reset.Status.Unplug");
@@ -179,7 +181,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
             // happens for an OperationCanceledException and for a native Cancelled result.
             if (ct.IsCancellationRequested)
             {
-                SoftReturnToWarning();
+                if (IsCurrentRun()) SoftReturnToWarning();
                 return;
             }
             if (!removed)
@@ -191,6 +193,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
             }
 
             var baselineIdentities = await _deviceService.GetDeviceIdentitiesAsync(ct);
+            ct.ThrowIfCancellationRequested();
             // The snapshot is taken after the key has gone, so every path in it belongs to some
             // other device. In the insert wait, any path missing from this set that has the same
             // vendor and product ID is taken to be the key coming back. For example, if two keys
@@ -204,7 +207,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
             string? newPath = await WaitForTargetInsertedAsync(lockedPath, lockedVid, lockedPid, baselineOtherPaths, ReplugTimeout, ct);
             if (ct.IsCancellationRequested)
             {
-                SoftReturnToWarning();
+                if (IsCurrentRun()) SoftReturnToWarning();
                 return;
             }
             if (string.IsNullOrEmpty(newPath))
@@ -228,7 +231,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
 
             if (ct.IsCancellationRequested)
             {
-                SoftReturnToWarning();
+                if (IsCurrentRun()) SoftReturnToWarning();
                 return;
             }
             if (result.Error == FidoNativeError.Cancelled)
@@ -279,7 +282,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
         }
         catch (OperationCanceledException)
         {
-            SoftReturnToWarning();
+            if (IsCurrentRun()) SoftReturnToWarning();
         }
         catch (Exception ex)
         {
@@ -288,7 +291,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
         }
         finally
         {
-            IsBusy = false;
+            if (IsCurrentRun()) IsBusy = false;
             ResumeDeviceWatch?.Invoke();
         }
     }

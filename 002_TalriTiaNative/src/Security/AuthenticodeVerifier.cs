@@ -92,8 +92,8 @@ namespace TalriTia.Native.Security
         private static extern IntPtr WTHelperGetProvCertFromChain(IntPtr pSgnr, uint idxCert);
 
         /// <summary>
-        /// 驗證 <paramref name="filePath"/> 是以有效 Authenticode 簽章、且簽署者主體名稱
-        /// 包含 <paramref name="expectedSubjectFragment"/> 者。回傳 true 才代表簽章與發行者皆正確。
+        /// 驗證 <paramref name="filePath"/> 是以有效 Authenticode 簽章、且簽署者主體名稱中
+        /// 有一項與 <paramref name="expectedSubjectFragment"/>（如 O=Yubico AB）完全相同者。回傳 true 才代表簽章與發行者皆正確。
         /// </summary>
         public static bool VerifySignedByPublisher(string filePath, string expectedSubjectFragment, out string error)
         {
@@ -113,7 +113,11 @@ namespace TalriTia.Native.Security
             // outcomes.
             using (signer)
             {
-                if (!signer.Subject.Contains(expectedSubjectFragment, StringComparison.OrdinalIgnoreCase))
+                // Each element of the subject (O=..., CN=...) is compared whole, so a name that only
+                // contains the expected text is refused.
+                string[] subjectParts = signer.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines)
+                    .Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                if (!subjectParts.Contains(expectedSubjectFragment, StringComparer.OrdinalIgnoreCase))
                 {
                     error = $"簽署者不符（{fileName}）：預期包含「{expectedSubjectFragment}」，" +
                             $"實際為「{signer.Subject}」";
@@ -206,8 +210,8 @@ namespace TalriTia.Native.Security
                 pgKnownSubject = IntPtr.Zero
             };
 
-            // WINTRUST_DATA.pFile takes a raw pointer; the outer finally frees the buffer only
-            // after the close call has run.
+            // WINTRUST_DATA.pFile takes a raw pointer; the outer finally frees the path copy and
+            // the buffer only after the close call has run.
             IntPtr fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
             try
             {
@@ -268,6 +272,7 @@ namespace TalriTia.Native.Security
             }
             finally
             {
+                Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);
                 Marshal.FreeHGlobal(fileInfoPtr);
             }
         }

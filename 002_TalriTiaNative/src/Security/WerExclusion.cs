@@ -11,7 +11,7 @@ namespace TalriTia.Native.Security
     {
         private static bool _applied;
 
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+        [DllImport("wer.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern int WerAddExcludedApplication(
             string pwzExeName,
             [MarshalAs(UnmanagedType.Bool)] bool bAllUsers);

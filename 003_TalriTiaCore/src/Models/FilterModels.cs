@@ -52,7 +52,7 @@ public sealed record ResidentCredential(
     /// "0AFF".
     /// </summary>
     public string CredentialIdHex => Convert.ToHexString(CredentialId);
-    public string UserIdHex => Convert.ToHexString(UserId!);
+    public string UserIdHex => Convert.ToHexString(UserId ?? []);
 }
 
 /// <summary>Aggregate summary.</summary>

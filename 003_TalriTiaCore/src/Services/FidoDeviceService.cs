@@ -218,6 +218,11 @@ public sealed class FidoDeviceService : IFidoDeviceService
                 _logger.LogDebug("裝置 {Name} ({Path}): FIDO2={F2}, Credman={CM}",
                     entry.ProductName, entry.Path, session.IsFido2, caps.SupportsCredman);
             }
+            catch (OperationCanceledException)
+            {
+                // Cancellation during a probe ends the whole enumeration, as the check above does.
+                throw;
+            }
             catch (FidoException ex)
             {
                 _logger.LogWarning("無法開啟裝置 {Path}: {Msg}", entry.Path, ex.Message);

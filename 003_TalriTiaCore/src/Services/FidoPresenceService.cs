@@ -72,8 +72,8 @@ public sealed class FidoPresenceService : IFidoPresenceService
                 }
             }
 
-            // The wait gets no cancellation token, so it ends only on touch, timeout or error.
-            int rc = session.WaitForTouch(timeoutMs, default);
+            // The wait gets the token, so a cancel ends it with FIDO_ERR_KEEPALIVE_CANCEL.
+            int rc = session.WaitForTouch(timeoutMs, ct);
             if (rc == 0)
             {
                 _logger.LogInformation("觸碰驗證成功：{Path}", path);

@@ -167,7 +167,7 @@ public static class FidoDiag
     {
         Write("FATAL", source, "===== GLOBAL UNHANDLED EXCEPTION =====");
         // A null ex means the thrown object was not an Exception. The breadcrumb lines below are
-        // still written, but ex's type and stack are never logged here.
+        // written either way; after them Exception logs ex's type, message and stack.
         if (ex is null)
         {
             Write("FATAL", source, "ExceptionObject was null / non-Exception");
@@ -177,6 +177,8 @@ public static class FidoDiag
         Write("FATAL", source,
             "If process dies without EXCEPT/FATAL after a NATIVE CALL-BEFORE, " +
             "crash is almost certainly inside native (libfido2/HID) and not a catchable .NET Exception.");
+        if (ex is not null)
+            Exception(source, ex, "GLOBAL UNHANDLED");
     }
 
     /// <summary>

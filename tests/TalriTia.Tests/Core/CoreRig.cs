@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using TalriTia.Core.Services;
+using TalriTia.Native;
 using TalriTia.Native.Security;
 using TalriTia.Stubs;
 using Xunit;
@@ -61,6 +62,17 @@ internal sealed class CoreRig
         key.AddCredential("login.test", null, [0x03], [0xC3], "carol", "Carol");
         await SetPin(key);
         return key;
+    }
+}
+
+/// <summary>Opens from the bus and then cancels, as a caller would while the key is in use.</summary>
+internal sealed class CancelOnOpen(StandInKeyBus bus, CancellationTokenSource cts) : IFidoDeviceSessionFactory
+{
+    public IFidoDeviceSession Open(string path, int gateTimeoutMs = -1)
+    {
+        var session = bus.Open(path, gateTimeoutMs);
+        cts.Cancel();
+        return session;
     }
 }
 

@@ -1,5 +1,7 @@
+using Microsoft.Extensions.Logging.Abstractions;
 using TalriTia.Core.Models;
 using TalriTia.Core.Nookk;
+using TalriTia.Core.Services;
 using TalriTia.Native.Interop;
 using TalriTia.Stubs;
 using Xunit;
@@ -32,6 +34,18 @@ public sealed class DeviceServiceTests
         Assert.Equal((true, 4, 22L), (usedCaps.HasPin, usedCaps.MinPinLength, usedCaps.StorageRk));
         Assert.Equal((true, true, 63, "FIDO_2_1"),
             (usedCaps.SupportsCredman, devices[1].IsFido2, usedCaps.MaxPinLength, usedCaps.CtapVersion));
+    }
+
+    /// <summary>A cancel while the last key is probed cancels the listing; it gives no shorter list.</summary>
+    [Fact]
+    public async Task ListKeys_CancelledDuringTheProbe()
+    {
+        var rig = new CoreRig();
+        rig.Plug(new StandInKey(CoreRig.NewPath()) { ProductName = "EvnoVik K1" });
+        using var cts = new CancellationTokenSource();
+        var devices = new FidoDeviceService(NullLogger<FidoDeviceService>.Instance, new CancelOnOpen(rig.Bus, cts), rig.Bus);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => devices.EnumerateDevicesAsync(cts.Token));
     }
 
     [Fact]

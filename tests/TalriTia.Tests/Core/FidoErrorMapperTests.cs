@@ -9,6 +9,7 @@ public sealed class FidoErrorMapperTests
     [Theory]
     [InlineData(0x00, FidoNativeError.Ok)]
     [InlineData(-1, FidoNativeError.DeviceDisconnected)]
+    [InlineData(-2, FidoNativeError.DeviceDisconnected)]
     [InlineData(-9, FidoNativeError.InternalError)]
     [InlineData(-10, FidoNativeError.NotFound)]
     [InlineData(0x31, FidoNativeError.PinInvalid)]

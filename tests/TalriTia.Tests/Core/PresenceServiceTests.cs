@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging.Abstractions;
+using TalriTia.Core.Services;
 using TalriTia.Native.Interop;
 using TalriTia.Stubs;
 using Xunit;
@@ -27,5 +29,19 @@ public sealed class PresenceServiceTests
 
         Assert.Equal((expected, rejected), (outcome.Result.Error, outcome.WasDeviceRejected));
         Assert.Equal(!rejected, (await rig.Devices.GetDevicePathsAsync()).Contains(key.Path));
+    }
+
+    /// <summary>A cancel while the key waits for a touch ends the wait at once, not at the timeout.</summary>
+    [Fact]
+    public async Task TouchUnlock_CancelEndsTheWait()
+    {
+        var rig = new CoreRig();
+        var key = rig.Plug(new StandInKey(CoreRig.NewPath()) { Touched = false });
+        using var cts = new CancellationTokenSource();
+        var presence = new FidoPresenceService(NullLogger<FidoPresenceService>.Instance, new CancelOnOpen(rig.Bus, cts), rig.Bus);
+
+        var outcome = await presence.VerifyTouchAsync(key.Path, ct: cts.Token);
+
+        Assert.Equal(FidoNativeError.Cancelled, outcome.Result.Error);
     }
 }
