@@ -83,7 +83,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
     /// <summary>
     /// long FIDO native I/O 開始/終了を通知する。
     /// true=開始、false=終了。
-    /// MainViewModel がこれを受けて BusyTracker へ伝えることでデバイス切替を防止する。
+    /// MainViewModel がこれを受けてデバイス監視を止める。
     /// </summary>
     public event Action<bool>? DeviceIoBusyChanged;
 
@@ -168,11 +168,11 @@ public sealed partial class CredentialsViewModel : ObservableObject
         _credService = credService;
         _dialog      = dialog;
 
-        // 言語切替でツリーを再生成（E6）。
+        // 言語切替でツリーを再生成。
         LocalizationService.LanguageChanged += OnLanguageChanged;
     }
 
-    /// <summary>言語が変わったらロード済みの RP ツリーを現在言語で再生成する（E6）。</summary>
+    /// <summary>言語が変わったらロード済みの RP ツリーを現在言語で再生成する。</summary>
     private void OnLanguageChanged()
     {
         if (!IsLoaded) return;

@@ -27,7 +27,7 @@ public partial class MainViewModel : ObservableObject
     private int _touchGeneration;
     private bool _pinTabSelected;
 
-    // #046 v3.x:diff-unlock session state.
+    // Unlock session state: the paths touched this session.
     private readonly HashSet<string> _unlockedPaths = new(StringComparer.OrdinalIgnoreCase);
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSelectedDevice), nameof(ShowTouchGate))]
@@ -70,17 +70,17 @@ public partial class MainViewModel : ObservableObject
     private void ToggleLanguage()
     {
         LocalizationService.Toggle();
-        OnPropertyChanged(nameof(LanguageSwitchLabel)); // #050
+        OnPropertyChanged(nameof(LanguageSwitchLabel));
     }
 
     [RelayCommand]
     private void ToggleTheme()
     {
         ThemeService.Toggle();
-        OnPropertyChanged(nameof(IsDarkTheme)); // #050
+        OnPropertyChanged(nameof(IsDarkTheme));
     }
 
-    // #050 toolbar switch state unified display source.
+    // Toolbar switch states, from one display source.
 
     public string LanguageSwitchLabel =>
         LocalizationService.Current == "en-US" ? "EN" : "zh-TW";
@@ -112,7 +112,7 @@ public partial class MainViewModel : ObservableObject
         _dialog = dialog;
         DeviceList.SelectionChanged += OnDeviceSelectionChanged;
         DeviceList.ConnectedPathsChanged += OnConnectedPathsChanged;
-        // L12-c side-effect plumbing: propagate DeviceList busy state;
+        // Propagate DeviceList busy state;
         // SelectedDevice / HasSelectedDevice already raised through NotifyPropertyChangedFor.
         DeviceList.PropertyChanged += (_, e) =>
         {
@@ -123,11 +123,11 @@ public partial class MainViewModel : ObservableObject
         };
         LocalizationService.LanguageChanged += () =>
         {
-            OnPropertyChanged(nameof(LanguageSwitchLabel)); // #050
+            OnPropertyChanged(nameof(LanguageSwitchLabel));
             RefreshBottomStatus();
             SelectedDevice?.NotifyLanguageChanged();
         };
-        ThemeService.ThemeChanged += () => OnPropertyChanged(nameof(IsDarkTheme)); // #050
+        ThemeService.ThemeChanged += () => OnPropertyChanged(nameof(IsDarkTheme));
 
         PinManagement.PinOperationCompleted += () =>
             _ = RefreshDeviceStateAfterMutationAsync(clearUnlock: false);
@@ -341,13 +341,12 @@ public partial class MainViewModel : ObservableObject
         TouchStatusMessage = LocalizationService.Get("Touch.Prompt");
         StatusMessage = LocalizationService.Format("Status.Selected", device.DisplayName);
 
-        // v3.7:during native wait, Lite loop switches to cached-list-only
-        // (SelectDeviceDev + GetFidoAssert both conservative-happy), guaranteeing
+        // During the native wait the list only does lite manifest syncs, guaranteeing
         // VerifyTouchAsync owns the blocking loop.
         DeviceList.SetLiteSyncMode(true);
         try
         {
-            // #017 v2.7:call VerifyTouchAsync(hid) directly — no open/select.
+            // Call VerifyTouchAsync(path) directly — no open/select.
             var outcome = await _presence.VerifyTouchAsync(targetPath, timeoutMs: 30_000, ct);
 
             // Late callback from in-flight RetryTouch generation — discard.
@@ -356,7 +355,7 @@ public partial class MainViewModel : ObservableObject
 
             var r = outcome.Result;
             // Nookk keys block regardless of whether the FIDO assertion succeeds:
-            // the firmware passes its own touch test, so we only trust the CCID AAGUID match.
+            // the firmware passes its own touch test, so we only trust the AAGUID check.
             if (outcome.WasDeviceRejected)
             {
                 IsDeviceUnlocked = false;
@@ -376,8 +375,7 @@ public partial class MainViewModel : ObservableObject
                 TouchStatusMessage = "";
                 StatusMessage = LocalizationService.Format("Status.Selected", device.DisplayName);
 
-                // 0.5s smooth FIDO↔toolbox transition (both watch + assert
-                // conservative-happy).
+                // 0.5s smooth transition from the touch gate to the tabs.
                 await Task.Delay(500, ct);
                 if (gen != _touchGeneration || ct.IsCancellationRequested)
                     return;
@@ -400,8 +398,7 @@ public partial class MainViewModel : ObservableObject
             var quietSkip = IsTouchInterruptedQuietly(r, targetPath);
             if (!quietSkip)
             {
-                // Post-sync check: target path still physically present? Use
-                // HID path for presence check (CCID path diverges on Wool).
+                // Post-sync check: target path still physically present?
                 quietSkip = !await DeviceList.IsPathPresentAsync(targetPath, ct);
             }
 
@@ -436,7 +433,7 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            // 0.7:exit Lite mode (resume authoritative refresh + hot-plug) before IsBusy=false.
+            // Exit Lite mode (resume authoritative refresh + hot-plug) before IsBusy=false.
             // An overtaken call leaves it on while a newer wait is still running.
             if (gen == _touchGeneration || !IsAwaitingTouch)
                 DeviceList.SetLiteSyncMode(false);
@@ -454,7 +451,7 @@ public partial class MainViewModel : ObservableObject
 
     private bool IsTouchInterruptedQuietly(FidoResult r, string targetPath)
     {
-        // 0.7.8 end:unified quiet skip — natural end (Timeout/Cancelled) always,
+        // Unified quiet skip — natural end (Timeout/Cancelled) always,
         // unplugged codes only when the device is gone, go directly to FIDO tap prompt
         // and never pop "window timeout" or "connection lost" warnings.
         bool codeIsCancelOrTimeout =

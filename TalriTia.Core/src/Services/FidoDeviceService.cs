@@ -7,9 +7,9 @@ namespace TalriTia.Core.Services;
 
 /// <summary>
 /// 以 <see cref="IFidoDeviceSessionFactory"/> 開 session 列舉 / 查詢 FIDO 裝置。
-/// manifest 可見性（Classic MainDlg 的 g_WhitelistedDE）已在
+/// manifest 可見性已在
 /// <see cref="IFidoDeviceEnumerator"/> 層處理；本類再套用持久化的
-/// NOOKK key 狀態（Classic CFidoOps）。資料的 UI 正規化不在此層做。
+/// NOOKK key 狀態。資料的 UI 正規化不在此層做。
 /// </summary>
 public sealed class FidoDeviceService : IFidoDeviceService
 {
@@ -27,7 +27,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
         _enumerator = enumerator;
     }
 
-    // ----- IFidoDeviceQuery -----
+    // ----- IFidoDeviceService -----
 
     public async Task<IReadOnlyList<FidoDeviceInfo>> EnumerateDevicesAsync(CancellationToken ct = default)
     {
@@ -88,7 +88,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
     // ----- 內部：NOOKK key 狀態 -----
 
     /// <summary>
-    /// 是否為「尚未檢查」的可疑裝置（MainDlg.cpp::isUnchecked）：
+    /// 是否為「尚未檢查」的可疑裝置：
     /// 廠牌命中可疑清單，且 registry 尚無已知判定（NOOKK key / 已驗證安全）。
     /// </summary>
     private static bool IsUnchecked(DeviceEntry entry)
@@ -114,7 +114,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
             .Where(e => !IsWinHelloEntry(e))
             .ToList();
 
-        // 每次列舉都裁剪 registry（MainDlg.cpp::CFidoOps::prune）
+        // 每次列舉都裁剪 registry
         NookkKeyRegistry.Prune(entries.Select(e => e.Path));
 
         // Known NOOKK keys are always hidden. Unchecked candidates are hidden only when
@@ -126,7 +126,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
     }
 
     /// <summary>
-    /// 對單一裝置套用 NOOKK key 檢查（Classic MainDlg.cpp::isOKKDevice）。
+    /// 對單一裝置套用 NOOKK key 檢查。
     /// 回傳 true=列出、false=NOOKK key 跳過。
     /// </summary>
     private bool PassesNookkCheck(IFidoDeviceSession session, DeviceEntry entry, CancellationToken ct)
@@ -169,7 +169,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
     {
         if (entry.Path.StartsWith("windows://", StringComparison.OrdinalIgnoreCase))
             return true;
-        // Microsoft Windows Hello（Classic doEnumerate 已套用）
+        // Microsoft Windows Hello
         if (entry.ProductName.Contains("Hello", StringComparison.OrdinalIgnoreCase)
             && entry.Manufacturer.Contains("Microsoft", StringComparison.OrdinalIgnoreCase))
             return true;
@@ -200,7 +200,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
                 if (session.IsWinHello)
                     continue;
 
-                // NOOKK key 需先以 CTAP2 config command 檢查（Classic isOKKDevice）
+                // NOOKK key 需先以 getInfo 的 AAGUID 檢查
                 if (!PassesNookkCheck(session, entry, ct))
                     continue;
 
@@ -272,14 +272,14 @@ public sealed class FidoDeviceService : IFidoDeviceService
             HasPin: hasPin,
             MaxPinLength: maxPinLength,
             MinPinLength: minPinLength,
-            RetryRemaining: null, // retry 需 HAL-007 提供
+            RetryRemaining: null, // 剩餘次數由 IFidoPinService.GetRetryCountAsync 另行查詢
             StorageRk: rkRemaining,
             CtapVersion: ctapVersion,
             SupportsBiometrics: supportsBio);
     }
 
     /// <summary>
-    /// 在 HAL-004 接入前，GetManifestDevicesAsync 回傳的佔位 capabilities。
+    /// GetManifestDevicesAsync 不開 session，回傳這組佔位 capabilities。
     /// </summary>
     private static readonly DeviceCapabilities ManifestPlaceholderCapabilities = new(
         SupportsCredman: false,

@@ -47,8 +47,8 @@ public sealed class FidoPresenceService : IFidoPresenceService
 
             using var session = _sessionFactory.Open(path);
 
-            // NOOKK key 拒絕（Classic UI.cpp::doUnlock）：軟體 KVM 不認可 NOOKK key。
-            // 快取已是預設判定時略過探測；否則以 CTAP2 config command 即時檢查，
+            // NOOKK key 拒絕：軟體 KVM 不認可 NOOKK key。
+            // 快取已是預設判定時略過探測；否則以 getInfo 的 AAGUID 即時檢查，
             // 取得確定判定後寫回快取。
             var cached = NookkKeyRegistry.Get(path);
             // The probe is skipped only when the cache holds the enum's default status. No entry,
