@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+using TalriTia.Native.Interop;
 
 namespace TalriTia.Native;
 
@@ -10,8 +11,6 @@ namespace TalriTia.Native;
 /// </summary>
 public static class FidoDeviceEnumerator
 {
-    private const int DefaultMaxDevices = 64;
-
     /// <summary>
     /// Returns every FIDO authenticator discovered by the manifest call.
     /// Allocates a native dev_info array, copies each entry's path/product/manufacturer
@@ -21,7 +20,7 @@ public static class FidoDeviceEnumerator
     {
         // The same count goes to allocation, manifest and free, so these three calls must keep
         // using one value.
-        int maxDevices = DefaultMaxDevices;
+        int maxDevices = FidoConstants.FIDO_MAX_DEVICES;
 
         nint devInfo = FidoNative.fido_dev_info_new((nuint)maxDevices);
         if (devInfo == nint.Zero)
@@ -30,7 +29,7 @@ public static class FidoDeviceEnumerator
         try
         {
             int rc = FidoNative.fido_dev_info_manifest(devInfo, (nuint)maxDevices, out nuint actualCount);
-            if (rc != 0 || actualCount == 0)
+            if (rc != FidoConstants.FIDO_OK || actualCount == 0)
                 return Array.Empty<DeviceEntry>();
 
             var result = new List<DeviceEntry>((int)actualCount);

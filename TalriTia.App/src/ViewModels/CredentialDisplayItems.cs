@@ -16,7 +16,7 @@ namespace TalriTia.App.ViewModels
             {
                 // This sentinel id stands for all relying parties and is matched
                 // case-insensitively. A non-blank Name replaces the localized label.
-                if (string.Equals(Id, "__ALL_RPS__", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Id, CredentialsViewModel.AllRpId, StringComparison.OrdinalIgnoreCase))
                 {
                     if (!string.IsNullOrWhiteSpace(Name)) return Name;
                     else return LocalizationService.Get("Cred.Rp.All");

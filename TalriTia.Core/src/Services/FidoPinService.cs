@@ -1,5 +1,6 @@
 using TalriTia.Core.Results;
 using TalriTia.Native;
+using TalriTia.Native.Interop;
 using TalriTia.Native.Security;
 using Microsoft.Extensions.Logging;
 
@@ -59,7 +60,7 @@ public sealed class FidoPinService : IFidoPinService
             session = _sessionFactory.Open(path);
             // Only 0 is success. Any other code is returned as a failure without throwing.
             int rc = session.SetPin(newPin, oldPin);
-            if (rc == 0)
+            if (rc == FidoConstants.FIDO_OK)
             {
                 // 只記錄操作名稱，不記錄 PIN 內容
                 _logger.LogInformation("PIN 操作成功（{Op}）裝置 {Path}", op, path);
@@ -101,7 +102,7 @@ public sealed class FidoPinService : IFidoPinService
             using var session = _sessionFactory.Open(path);
             int rc = session.GetRetryCount(out int retries);
             // retries is meaningful only when rc is 0.
-            if (rc == 0)
+            if (rc == FidoConstants.FIDO_OK)
                 return FidoResult<int>.Ok(retries);
             _logger.LogWarning("fido_dev_get_retry_count 回傳 {Code} 裝置 {Path}", rc, path);
             return FidoResult<int>.Fail(rc);

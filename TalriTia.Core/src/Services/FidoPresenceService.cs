@@ -1,6 +1,7 @@
 using TalriTia.Core.Nookk;
 using TalriTia.Core.Results;
 using TalriTia.Native;
+using TalriTia.Native.Interop;
 using Microsoft.Extensions.Logging;
 
 namespace TalriTia.Core.Services;
@@ -74,7 +75,7 @@ public sealed class FidoPresenceService : IFidoPresenceService
 
             // The wait gets the token, so a cancel ends it with FIDO_ERR_KEEPALIVE_CANCEL.
             int rc = session.WaitForTouch(timeoutMs, ct);
-            if (rc == 0)
+            if (rc == FidoConstants.FIDO_OK)
             {
                 _logger.LogInformation("觸碰驗證成功：{Path}", path);
                 return new UnlockOutcome(FidoResult.Ok(), WasDeviceRejected: false);

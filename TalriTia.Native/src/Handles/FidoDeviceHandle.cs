@@ -1,5 +1,6 @@
 using System;
 using Microsoft.Win32.SafeHandles;
+using TalriTia.Native.Interop;
 
 namespace TalriTia.Native.Handles
 {
@@ -54,7 +55,7 @@ namespace TalriTia.Native.Handles
         private readonly nuint _maxDevices;
 
         /// <param name="maxDevices">最多回傳的裝置數量，建議 64</param>
-        public FidoDevInfoHandle(int maxDevices = 64) : base(ownsHandle: true)
+        public FidoDevInfoHandle(int maxDevices = FidoConstants.FIDO_MAX_DEVICES) : base(ownsHandle: true)
         {
             _maxDevices = (nuint)maxDevices;
 
