@@ -23,13 +23,13 @@ namespace TalriTia.App {
     using Path = System.IO.Path;
     
     
-    public partial class App : global::System.Windows.Application {
+    public partial class App : Application {
 
-        public static global::System.IServiceProvider Services { get; private set; } = null!;
+        public static IServiceProvider Services { get; private set; } = null!;
 
         // Log file path: %LocalAppData%\TalriTia\TalriTia_crash.log
         private static readonly string CrashLogDir =
-            System.IO.Path.Combine(
+            Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "TalriTia");
 

@@ -578,7 +578,7 @@ public sealed partial class CredentialsViewModel : ObservableObject
         }
 
         IsLoadingRks = true;
-        StatusMessage = "";; IsStatusError = false;
+        StatusMessage = ""; IsStatusError = false;
         Credentials.Clear(); SelectedCredential = null;
         DeviceIoBusyChanged?.Invoke(true);
         var ioBusySignaled = true;
@@ -650,63 +650,57 @@ public sealed partial class CredentialsViewModel : ObservableObject
     /// </summary>
     private async Task<IReadOnlyList<ResidentCredential>?> LoadAllRksAsync(CancellationToken ct, int gen)
     {
-        try
+        var rps = _rpCache;
+        if (rps is null || rps.Count == 0)
         {
-            var rps = _rpCache;
-            if (rps is null || rps.Count == 0)
-            {
-                StatusMessage = LocalizationService.Get("Cred.Empty");
-                IsStatusError = false;
-                return Array.Empty<ResidentCredential>();
-            }
-
-            // Only RPs with no cache entry go into the single batch call.
-            var missingRpIds = new List<string>();
-            foreach (var rp in rps)
-            {
-                if (gen != _rpLoadGen || ct.IsCancellationRequested) return null;
-                if (!TryGetCachedCredentials(rp.Id, out _))
-                    missingRpIds.Add(rp.Id);
-            }
-
-            if (missingRpIds.Count > 0)
-            {
-                var batchResult = await _credService.GetAllCredentialsAsync(_devicePath, missingRpIds, _cachedPin, ct);
-                if (gen != _rpLoadGen || ct.IsCancellationRequested) return null;
-                if (!batchResult.IsSuccess)
-                {
-                    StatusMessage = "✗ " + LocalizationService.Get("Cred.Error.LoadFailed") + ": " + LocalizationService.NativeError(batchResult.Error);
-                    IsStatusError = true;
-                    return null;
-                }
-                // Grouping is case-insensitive to match the cache keys.
-                var grouped = batchResult.Value
-                    .GroupBy(c => c.RpId, StringComparer.OrdinalIgnoreCase)
-                    .ToDictionary(g => g.Key, g => (IReadOnlyList<ResidentCredential>)g.ToList(),
-                                  StringComparer.OrdinalIgnoreCase);
-                foreach (var id in missingRpIds)
-                {
-                    // An RP with no returned credentials is cached as empty, so it is not
-                    // requested again.
-                    var creds = grouped.TryGetValue(id, out var g) ? g : Array.Empty<ResidentCredential>();
-                    SetCachedCredentials(id, creds);
-                }
-            }
-
-            // Built in _rpCache order. With RPs [a, b] holding 2 and 1 cached credentials, the
-            // result is 3 items: a's, then b's.
-            var all = new List<ResidentCredential>();
-            foreach (var rp in rps)
-            {
-                if (gen != _rpLoadGen || ct.IsCancellationRequested) return null;
-                if (TryGetCachedCredentials(rp.Id, out var credsForRp))
-                    all.AddRange(credsForRp);
-            }
-            return all;
+            StatusMessage = LocalizationService.Get("Cred.Empty");
+            IsStatusError = false;
+            return Array.Empty<ResidentCredential>();
         }
-        finally
+
+        // Only RPs with no cache entry go into the single batch call.
+        var missingRpIds = new List<string>();
+        foreach (var rp in rps)
         {
+            if (gen != _rpLoadGen || ct.IsCancellationRequested) return null;
+            if (!TryGetCachedCredentials(rp.Id, out _))
+                missingRpIds.Add(rp.Id);
         }
+
+        if (missingRpIds.Count > 0)
+        {
+            var batchResult = await _credService.GetAllCredentialsAsync(_devicePath, missingRpIds, _cachedPin, ct);
+            if (gen != _rpLoadGen || ct.IsCancellationRequested) return null;
+            if (!batchResult.IsSuccess)
+            {
+                StatusMessage = "✗ " + LocalizationService.Get("Cred.Error.LoadFailed") + ": " + LocalizationService.NativeError(batchResult.Error);
+                IsStatusError = true;
+                return null;
+            }
+            // Grouping is case-insensitive to match the cache keys.
+            var grouped = batchResult.Value
+                .GroupBy(c => c.RpId, StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => (IReadOnlyList<ResidentCredential>)g.ToList(),
+                              StringComparer.OrdinalIgnoreCase);
+            foreach (var id in missingRpIds)
+            {
+                // An RP with no returned credentials is cached as empty, so it is not
+                // requested again.
+                var creds = grouped.TryGetValue(id, out var g) ? g : Array.Empty<ResidentCredential>();
+                SetCachedCredentials(id, creds);
+            }
+        }
+
+        // Built in _rpCache order. With RPs [a, b] holding 2 and 1 cached credentials, the
+        // result is 3 items: a's, then b's.
+        var all = new List<ResidentCredential>();
+        foreach (var rp in rps)
+        {
+            if (gen != _rpLoadGen || ct.IsCancellationRequested) return null;
+            if (TryGetCachedCredentials(rp.Id, out var credsForRp))
+                all.AddRange(credsForRp);
+        }
+        return all;
     }
 
     // ── 内部ヘルパー ──

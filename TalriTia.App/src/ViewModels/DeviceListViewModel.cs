@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TalriTia.App.Services;
+using TalriTia.Core.Models;
 using TalriTia.Core.Services;
 
 namespace TalriTia.App.ViewModels;
@@ -305,11 +306,11 @@ public sealed partial class DeviceListViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            StatusText = TalriTia.App.Services.LocalizationService.Get("Status.ScanFailed");
+            StatusText = LocalizationService.Get("Status.ScanFailed");
             ConnectedPathsChanged?.Invoke(Devices.Select(d => d.Path).ToList());
             _dialog.ShowError(
-                    TalriTia.App.Services.LocalizationService.Get("Devices.ScanFailedTitle"),
-                    TalriTia.App.Services.LocalizationService.Get("Devices.ScanFailedMessage"),
+                    LocalizationService.Get("Devices.ScanFailedTitle"),
+                    LocalizationService.Get("Devices.ScanFailedMessage"),
                     ex.Message);
 
             // Reselects from whatever Devices holds after the failure.
@@ -420,7 +421,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
     /// </summary>
     private async Task ApplyHotplugLiteSyncAsync()
     {
-        IReadOnlyList<TalriTia.Core.Models.FidoDeviceInfo> manifest;
+        IReadOnlyList<FidoDeviceInfo> manifest;
         try
         {
             manifest = await _deviceService.GetManifestDevicesAsync();
@@ -432,7 +433,7 @@ public sealed partial class DeviceListViewModel : ObservableObject
         // A suspend or a full scan that started during the await takes precedence.
         if (_watchSuspended || IsBusy) return;
 
-        var byPath = new Dictionary<string, TalriTia.Core.Models.FidoDeviceInfo>(StringComparer.OrdinalIgnoreCase);
+        var byPath = new Dictionary<string, FidoDeviceInfo>(StringComparer.OrdinalIgnoreCase);
         foreach (var info in manifest)
             byPath[info.Path] = info;
 

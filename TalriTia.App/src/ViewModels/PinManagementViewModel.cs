@@ -1,6 +1,8 @@
 using System.CodeDom.Compiler;
 using TalriTia.App.Services;
+using TalriTia.Core.Results;
 using TalriTia.Core.Services;
+using TalriTia.Native.Interop;
 using TalriTia.Native.Security;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -92,13 +94,13 @@ public partial class PinManagementViewModel : ObservableObject
         ? LocalizationService.Format("Pin.RetryCount", RetryCount.Value)
         : LocalizationService.Get("Pin.RetryQuerying");
 
-    public event System.Action? PasswordClearRequested;
+    public event Action? PasswordClearRequested;
 
     /// <summary>设置 PIN 或修改 PIN 成功后触发，供宿主递增设备列表刷新版本号。</summary>
-    public event System.Action? PinOperationCompleted;
+    public event Action? PinOperationCompleted;
 
     /// <summary>设备 I/O 开始/结束时通知宿主：进行中期间不应再触发 GetInfo 等操作，避免并发占控。</summary>
-    public event System.Action<bool>? DeviceIoBusyChanged;
+    public event Action<bool>? DeviceIoBusyChanged;
 
     public PinManagementViewModel(IFidoPinService pinService, IDialogService dialog)
     {
@@ -267,7 +269,7 @@ public partial class PinManagementViewModel : ObservableObject
         // even when the call throws.
         DeviceIoBusyChanged?.Invoke(true);
 
-        Core.Results.FidoResult? result = null;
+        FidoResult? result = null;
         try
         {
             if (isNew)
@@ -275,7 +277,7 @@ public partial class PinManagementViewModel : ObservableObject
             else
                 result = await _pinService.ChangePinAsync(_devicePath, _currentPinText, _newPinText);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             StatusMessage = LocalizationService.Format("Pin.Error.Exception", ex.Message);
             IsStatusSuccess = false;
@@ -375,20 +377,20 @@ public partial class PinManagementViewModel : ObservableObject
         HasValidationError = false;
     }
 
-    private static string PinFailureUserMessage(Core.Results.FidoResult result)
+    private static string PinFailureUserMessage(FidoResult result)
     {
         // PinAuthBlocked (a wrong PIN) and PinRequired share the invalid-PIN message with PinInvalid.
         return result.Error switch
         {
-            TalriTia.Native.Interop.FidoNativeError.PinInvalid
-                or TalriTia.Native.Interop.FidoNativeError.PinAuthBlocked
-                or TalriTia.Native.Interop.FidoNativeError.PinRequired
+            FidoNativeError.PinInvalid
+                or FidoNativeError.PinAuthBlocked
+                or FidoNativeError.PinRequired
                 => LocalizationService.Get("Pin.Error.Invalid"),
-            TalriTia.Native.Interop.FidoNativeError.PinBlocked
+            FidoNativeError.PinBlocked
                 => LocalizationService.Get("Pin.Error.Blocked"),
-            TalriTia.Native.Interop.FidoNativeError.PinPolicyViolation
+            FidoNativeError.PinPolicyViolation
                 => LocalizationService.Get("Pin.Error.PolicyViolation"),
-            TalriTia.Native.Interop.FidoNativeError.ActionTimeout
+            FidoNativeError.ActionTimeout
                 => LocalizationService.Get("Pin.Error.Timeout"),
             _ => LocalizationService.Get("Pin.Error.Generic"),
         };

@@ -134,8 +134,7 @@ public sealed partial class ResetDeviceViewModel : ObservableObject
     public void CancelIfInProgress()
     {
         if (!IsBusy) return;
-        int step = CurrentStep;
-        if (step is not (>= 10 and <= 12)) return;
+        if (CurrentStep is not (>= 10 and <= 12)) return;
         CancelGuidedInternal();
     }
 

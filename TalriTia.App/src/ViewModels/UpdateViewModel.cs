@@ -72,10 +72,9 @@ namespace TalriTia.App.ViewModels
 
         private bool CanDownload()
         {
-            var s = State;
             // DownloadFailed is included so a failed download can be retried with the same update
             // info.
-            return (s == UpdateState.Available || s == UpdateState.DownloadFailed) && _update != null;
+            return (State == UpdateState.Available || State == UpdateState.DownloadFailed) && _update != null;
         }
 
         [RelayCommand(CanExecute = nameof(CanDownload))]
@@ -90,8 +89,7 @@ namespace TalriTia.App.ViewModels
             var progress = new Progress<double>(p => ProgressPercent = (int)Math.Round(p * 100));
             try
             {
-                var path = await _service.DownloadAsync(_update, progress);
-                _downloadedPath = path;
+                _downloadedPath = await _service.DownloadAsync(_update, progress);
                 State = UpdateState.Downloaded;
             }
             catch (Exception ex)

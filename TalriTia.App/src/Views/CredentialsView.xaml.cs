@@ -20,9 +20,9 @@ namespace TalriTia.App.Views
         private bool _credPinVisible;
 
         // Default widths for all non-PinStatus columns (restored each time user returns to Credentials tab)
-        private static readonly System.Windows.Controls.DataGridLength DefaultColNarrow =
+        private static readonly DataGridLength DefaultColNarrow =
             new(0.9, DataGridLengthUnitType.Star);   // RP ID, Username, Display name
-        private static readonly System.Windows.Controls.DataGridLength DefaultColWide =
+        private static readonly DataGridLength DefaultColWide =
             new(1.15, DataGridLengthUnitType.Star);   // Credential ID, User ID
 
         /// <summary>
@@ -103,14 +103,14 @@ namespace TalriTia.App.Views
         /// Depth-first search that returns the first ScrollViewer found in child order, or null if
         /// there is none.
         /// </summary>
-        private static System.Windows.Controls.ScrollViewer? FindDescendantScrollViewer(
+        private static ScrollViewer? FindDescendantScrollViewer(
             System.Windows.DependencyObject root)
         {
             var count = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root);
             for (var i = 0; i < count; i++)
             {
                 var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
-                if (child is System.Windows.Controls.ScrollViewer sv) return sv;
+                if (child is ScrollViewer sv) return sv;
                 var inner = FindDescendantScrollViewer(child);
                 if (inner != null) return inner;
             }

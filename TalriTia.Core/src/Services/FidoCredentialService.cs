@@ -93,7 +93,7 @@ public sealed class FidoCredentialService : IFidoCredentialService
             var (rc, rps) = session.EnumerateRps(pin);
             if (rc == FidoConstants.FIDO_OK)
                 return FidoResult<IReadOnlyList<RelyingParty>>.Ok(
-                    rps.Select(x => new RelyingParty(x.Item1, x.Item2)).ToList());
+                    rps.Select(x => new RelyingParty(x.Id, x.Name)).ToList());
             _logger.LogWarning("EnumerateRps rc={Code} path={Path}", rc, path);
             return FidoResult<IReadOnlyList<RelyingParty>>.Fail(rc);
         }
@@ -123,7 +123,7 @@ public sealed class FidoCredentialService : IFidoCredentialService
                 // Authentication failures (wrong or blocked PIN, PIN required or not set, PIN
                 // policy, operation denied) end the overview with the metadata code. Any other
                 // metadata error is not fatal: the overview still lists sites, with null metadata.
-                var kind = FidoErrorMapper.Map(metaRc).Item1;
+                var kind = FidoErrorMapper.Map(metaRc).Error;
                 switch (kind)
                 {
                     case FidoNativeError.PinInvalid:
@@ -142,7 +142,7 @@ public sealed class FidoCredentialService : IFidoCredentialService
             var (rpc, rps) = session.EnumerateRps(pin);
             if (rpc != FidoConstants.FIDO_OK)
                 return FidoResult<CredentialOverview>.Fail(rpc);
-            var rpList = rps.Select(x => new RelyingParty(x.Item1, x.Item2)).ToList();
+            var rpList = rps.Select(x => new RelyingParty(x.Id, x.Name)).ToList();
             return FidoResult<CredentialOverview>.Ok(new CredentialOverview(meta, rpList));
         }
         catch (FidoException ex) { return FidoResult<CredentialOverview>.Fail(ex.NativeCode); }

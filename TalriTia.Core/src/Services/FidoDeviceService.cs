@@ -54,7 +54,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
             var list = new List<FidoDeviceIdentity>(entries.Count);
             foreach (var e in entries)
                 list.Add(new FidoDeviceIdentity(e.Path, e.VendorId, e.ProductId));
-            return (IReadOnlyList<FidoDeviceIdentity>)list;
+            return list;
         }, ct);
     }
 
@@ -81,7 +81,7 @@ public sealed class FidoDeviceService : IFidoDeviceService
                     Capabilities: ManifestPlaceholderCapabilities,
                     IsUnchecked: IsUnchecked(e)));
             }
-            return (IReadOnlyList<FidoDeviceInfo>)result;
+            return result;
         }, ct);
     }
 

@@ -52,9 +52,9 @@ public sealed class FidoPresenceService : IFidoPresenceService
             // 快取已是預設判定時略過探測；否則以 getInfo 的 AAGUID 即時檢查，
             // 取得確定判定後寫回快取。
             var cached = NookkKeyRegistry.Get(path);
-            // The probe is skipped only when the cache holds the enum's default status. No entry,
-            // or any other value, probes again.
-            if (cached == null || cached.Value != default(NookkKeyStatus))
+            // The probe is skipped only when the cache holds NotNookkKey. No entry, or any other
+            // value, probes again.
+            if (cached != NookkKeyStatus.NotNookkKey)
             {
                 // Only FIDO2 sessions whose path the enumerator marks as a candidate are probed.
                 if (session.IsFido2 && IsEvnoVikPath(path))

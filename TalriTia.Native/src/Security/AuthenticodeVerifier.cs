@@ -154,13 +154,13 @@ namespace TalriTia.Native.Security
                 // Runs on a worker so that a slow OCSP or CRL fetch can be abandoned when the wait
                 // times out.
                 Task<(bool ok, X509Certificate2? signer, string error)> trustTask = Task.Run(() =>
-                    VerifyTrust(filePath, out X509Certificate2? s, out string e, checkRevocation: true) ? (true, s, e) : (false, s, e));
+                    (VerifyTrust(filePath, out X509Certificate2? s, out string e, checkRevocation: true), s, e));
 
                 if (trustTask.Wait(RevocationCheckTimeoutMs))
                 {
-                    var (ok, revokedSigner, detail) = trustTask.Result;
+                    var (ok, checkedSigner, detail) = trustTask.Result;
                     signerExtracted = ok;
-                    signer = revokedSigner;
+                    signer = checkedSigner;
                     revocationFailureDetail = detail;
                     // Only a revoked result blocks outright; every other failure falls through to
                     // the unchecked retry.
