@@ -20,8 +20,8 @@ namespace TalriTia.Native
         private static bool _initialized;
 
         /// <summary>
-        /// Matched as a case-insensitive substring of the signer's subject, so any subject that
-        /// contains this text passes.
+        /// Compared, ignoring case, with each element of the signer's subject; a subject that only
+        /// contains this text fails.
         /// </summary>
         private const string ExpectedPublisher = "O=Yubico AB";
 

@@ -20,7 +20,7 @@ public static class CtapStatusNames
             -3 => "FIDO_ERR_RX_NOT_CBOR",
             -4 => "FIDO_ERR_RX_INVALID_CBOR",
             -5 => "FIDO_ERR_INVALID_PARAM",
-            0x06 => "FIDO_ERR_MISSING_PARAM",
+            0x06 => "CTAP1_ERR_CHANNEL_BUSY",
             -8 => "FIDO_ERR_USER_PRESENCE_REQUIRED",
             -9 => "FIDO_ERR_INTERNAL",
             0x11 => "CTAP2_ERR_CBOR_UNEXPECTED_TYPE",
@@ -63,7 +63,7 @@ public static class CtapStatusNames
         };
     }
 
-    /// <summary>格式化成 "0x06 (6) FIDO_ERR_MISSING_PARAM" 形式。</summary>
+    /// <summary>格式化成 "0x06 (6) CTAP1_ERR_CHANNEL_BUSY" 形式。</summary>
     public static string Format(int code)
     {
         // Negative codes are printed only in decimal, because X2 on a negative int prints all 32

@@ -18,7 +18,7 @@ public static class FidoConstants
     public const int FIDO_ERR_RX_NOT_CBOR = -3;
     public const int FIDO_ERR_RX_INVALID_CBOR = -4;
     public const int FIDO_ERR_INVALID_PARAM = -5;
-    public const int FIDO_ERR_MISSING_PARAM = 6;
+    public const int FIDO_ERR_CHANNEL_BUSY = 6;
     public const int FIDO_ERR_USER_PRESENCE_REQUIRED = -8;
     public const int FIDO_ERR_INTERNAL = -9;
     public const int FIDO_ERR_CBOR_UNEXPECTED_TYPE = 17;

@@ -8,7 +8,7 @@ public static class FidoErrorMapper
     /// <summary>把 libfido2 錯誤碼轉成 <see cref="FidoNativeError"/> 分類。</summary>
     public static FidoNativeError ToNativeError(int code)
     {
-        // Codes without an arm fall to Unknown, e.g. INVALID_PARAM, MISSING_PARAM, LIMIT_EXCEEDED
+        // Codes without an arm fall to Unknown, e.g. INVALID_PARAM, CHANNEL_BUSY, LIMIT_EXCEEDED
         // and both user-presence codes (-8, 59). A new category needs an arm here and a message in
         // ToUserMessage. Transport and CBOR failures all count as a disconnect, so the user only
         // sees a reconnect prompt.
